@@ -1226,6 +1226,10 @@ namespace BelsaNex
 
                     this.Context.Response.End();
                 }
+                catch (System.Threading.ThreadAbortException)
+                {
+                    throw; // Response.End's abort ends the page (Mono may not rethrow it by itself)
+                }
                 catch (Exception e1)
                 {
                     dmp += "<br>Export Error: " + e1.Message;
