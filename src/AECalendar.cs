@@ -59,7 +59,11 @@ namespace BelsaNex
         private string[] userColors;
         private string[] folders;
         private string[] folderColors;
-        private static string dmp = "";  // moved outside scope of child controls to preserve value during childcontrol's Render
+        private static string dmp  // kept in the request's context to preserve value during childcontrol's Render, one trace a request
+        {
+            get { return (string)HttpContext.Current.Items["AECalendar.dmp"] ?? ""; }
+            set { HttpContext.Current.Items["AECalendar.dmp"] = value; }
+        }
         private string myField = "";
         private static int cacheDuration = 0;
         private bool ExportClicked = false;
@@ -366,7 +370,7 @@ namespace BelsaNex
                     ExchWebServiceURL =ExchWebServiceURL.Replace ("/1/EWS","/EWS");
                     ServicePointManager.ServerCertificateValidationCallback = delegate(object o, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
                                     {
-                                        return (true); // Just accept
+                                        return (errors == SslPolicyErrors.None || (o is HttpWebRequest && ((HttpWebRequest)o).RequestUri.Host == ExchService.Url.Host)); // accept any certificate of this Exchange server only
                                     };
                 }
                 else if (ExchWebServiceURL.Contains ("/2/EWS"))
@@ -374,7 +378,7 @@ namespace BelsaNex
                     ExchWebServiceURL =ExchWebServiceURL.Replace ("/2/EWS","/EWS");
                     ServicePointManager.ServerCertificateValidationCallback = delegate(object obj, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
                                     {
-                                        return (true); // Just accept
+                                        return (errors == SslPolicyErrors.None || (obj is HttpWebRequest && ((HttpWebRequest)obj).RequestUri.Host == ExchService.Url.Host)); // accept any certificate of this Exchange server only
                                     };
                 }
                 ExchService.Url = new Uri(ExchWebServiceURL);
@@ -457,10 +461,10 @@ namespace BelsaNex
                     NoOfMatchTZcandidate = 0;
                     BestScore = 0;
 
-                    string tzi = a.TimeZone;
+                    string tzi = a.TimeZone ?? "";
 						if (a.Subject == "AETZTest")
 						{
-							tzi=System.Configuration.ConfigurationSettings.AppSettings["AEEC_TZTest"];
+							tzi=System.Configuration.ConfigurationSettings.AppSettings["AEEC_TZTest"] ?? "";
 						}
 
                     if (trace)
@@ -469,17 +473,17 @@ namespace BelsaNex
                     }
 
                     // correct the Appointment given time zone to a standard format, if possible (360 chars max. length)
-                    if (tzi.Substring(0, 4) == "(GMT" ||
-                        tzi.Substring(0, 4) == "(UTC") tzi = tzi.Substring(4);
+                    if (tzi.StartsWith("(GMT", StringComparison.Ordinal) ||
+                        tzi.StartsWith("(UTC", StringComparison.Ordinal)) tzi = tzi.Substring(4);
                     dmp += "<br>Appointment Timezone (GMT or (UTC eliminated=" + tzi;
-                    if ((!tzi.Substring(0, 5).Contains(":")) && (Char.IsNumber(tzi, 2)))
+                    if (tzi.Length >= 5 && (!tzi.Substring(0, 5).Contains(":")) && (Char.IsNumber(tzi, 2)))
                     {
                         tzi = tzi.Insert(3, ":");
                         dmp += "<br>Appointment Timezone Fixed(:)=" + tzi;
                     }
-                    if (tzi.Substring(0, 6) == "+00:00" ||
-                        tzi.Substring(0, 6) == "-00:00") tzi = tzi.Substring(6);
-                    if (tzi.Substring(0, 5) == "00:00") tzi = tzi.Substring(5);
+                    if (tzi.StartsWith("+00:00", StringComparison.Ordinal) ||
+                        tzi.StartsWith("-00:00", StringComparison.Ordinal)) tzi = tzi.Substring(6);
+                    if (tzi.StartsWith("00:00", StringComparison.Ordinal)) tzi = tzi.Substring(5);
 
                     // go thru system time zone list
                     foreach (TimeZoneInfo timeZone in timeZones)
@@ -512,7 +516,7 @@ namespace BelsaNex
                         }
 
                         // sophisticated match 2: try to match local system time zones suitable
-                        Boolean csSubset = (tzi.Substring(0, 1) == ")");
+                        Boolean csSubset = tzi.StartsWith(")", StringComparison.Ordinal);
                         if ((stzi.Length > 6 && tzi.StartsWith(stzi.Substring(0, 6))) ||
                             (csSubset && stzi.Substring(0, 1) == ")"))
                         {
@@ -767,7 +771,7 @@ namespace BelsaNex
             {
                 // get page user and extract login ID
                 string uid12 = System.Web.HttpContext.Current.User.Identity.Name.ToString();
-                uid12 = uid12.Split('\\')[1];
+                if (uid12.Contains("\\")) uid12 = uid12.Split('\\')[1];
                 dmp += "<br>Current User=" + uid12;
                 iuser = iuser.Replace("{uid}", uid12);
             }
@@ -920,7 +924,7 @@ namespace BelsaNex
                         }
                         catch (Exception e)
                         {
-                            dmp += "<br>Public Folder Error:" + e.Message;
+                            lit += "<br>Public Folder Error:" + e.Message + "<br>";
                             ;
                         }
                     }
@@ -949,7 +953,7 @@ namespace BelsaNex
 
                                 if (fb.FreeBusyView.CalendarEventArray == null)
                                 {
-                                    lit += users[u] + ": No free/busy information available for this user.";
+                                    lit += HttpUtility.HtmlEncode(users[u]) + ": No free/busy information available for this user.";
                                 }
                                 else
                                 {
@@ -1104,7 +1108,7 @@ namespace BelsaNex
                             }
                             catch (Exception e)
                             {
-                                lit += "Error for user:" + users[u] + " (" + e.Message + ")<br>";
+                                lit += "Error for user:" + HttpUtility.HtmlEncode(users[u]) + " (" + e.Message + ")<br>";
                             }
                         }
                     }
@@ -1212,7 +1216,7 @@ namespace BelsaNex
                     this.Context.Response.ClearContent();
                     this.Context.Response.ClearHeaders();
                     // Send run-time data to browser
-                    this.Context.Response.ContentType = "plain/text";
+                    this.Context.Response.ContentType = "text/plain";
                     this.Context.Response.AddHeader(
                         "content-disposition", "attachment;filename=Export.csv");
                     this.Context.Response.ContentEncoding = Encoding.Unicode;
@@ -1314,7 +1318,7 @@ namespace BelsaNex
                     string s1 = "'><tr><td style='width:8px; background-color:";
                     string s2 = "'</td><td style='padding:1px";
                         // classic look and feel 
-                    string[] cclr = this._BusyTypeColor.Split(';');
+                    string[] cclr = (this._BusyTypeColor + ";;;").Split(';');
                             content = content.Replace("[free]",tdr+ "#999999" + s1 + cclr[0] + s2);
                             content = content.Replace("[tent]",tdr+ "#50D0D0" + s1 + cclr[1] + s2);
                             content = content.Replace("[busy]",tdr+ "#0040D0" + s1 + cclr[2] + s2);
@@ -1338,11 +1342,11 @@ namespace BelsaNex
 		    {
                     if (cv.ViewType == "week") 
                     {
-                        content = System.Text.RegularExpressions.Regex.Replace(content, "<NOBR>.*</NOBR>\\s*<br>", String.Empty); 
+                        content = System.Text.RegularExpressions.Regex.Replace(content, "<NOBR>.*?</NOBR>\\s*<br>", String.Empty); 
                     }
                     else
                     {
-                        content = System.Text.RegularExpressions.Regex.Replace(content, "<NOBR><b>.*</b></NOBR><br>", String.Empty); 
+                        content = System.Text.RegularExpressions.Regex.Replace(content, "<NOBR><b>.*?</b></NOBR><br>", String.Empty); 
                     }
                 }
             }
@@ -1356,7 +1360,7 @@ namespace BelsaNex
                 writer.Write("<table cellpadding=0 cellspacing=2><tr>");
                 for (int k = 0; k < users.Length; k++)
                 {
-                    writer.Write("<td style='border:1px solid gray; background-color:" + userColors[k] + "'>&nbsp;&nbsp;&nbsp;</td><td>&nbsp;" + users[k] + "&nbsp;&nbsp;</td>");
+                    writer.Write("<td style='border:1px solid gray; background-color:" + HttpUtility.HtmlEncode(userColors[k]) + "'>&nbsp;&nbsp;&nbsp;</td><td>&nbsp;" + HttpUtility.HtmlEncode(users[k]) + "&nbsp;&nbsp;</td>");
                     if (k > 0 && k % 8 == 0) writer.Write("</tr><tr>");
                 }
                 if (!string.IsNullOrEmpty(publicFolders))

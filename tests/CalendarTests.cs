@@ -49,6 +49,16 @@ namespace BelsaNex.Tests
 		}
 
 		[Fact]
+		public void MarkedServerAddressAcceptsTheCertificateOfThatServerAlone()
+		{
+			string other = "Domain=https://localhost:" + site.Https;
+			Assert.Contains("Design review", site.Page(March, "Users=alice", "Domain=https://127.0.0.1:" + site.Https + "/1"));
+			Assert.Contains("Error: ", site.Page(March, "Users=alice", other));
+			Assert.Contains("Spring party", site.Page(March, "PublicFolders=Team/Holidays", "Domain=https://127.0.0.1:" + site.Https + "/2"));
+			Assert.Contains("Error: ", site.Page(March, "Users=alice", other));
+		}
+
+		[Fact]
 		public void UnknownMailboxHasNoFreeBusyInformation()
 		{
 			Assert.Contains("nobody: No free/busy information available for this user.", site.Page(March, "Users=nobody;alice"));
@@ -69,6 +79,7 @@ namespace BelsaNex.Tests
 			// 17:00 taken in the matched zone (UTC+01:00) and converted to the server's UTC
 			Assert.Contains("<NOBR><b>16:00</b></NOBR><br><div style='padding:1px;font-weight:normal;border:1px solid gray;background-color:#CCFFCC'>Spring party</div>", page);
 			Assert.Contains(">(unknown time zone)Call with Darwin", page);
+			Assert.Contains(">(unknown time zone)Quiz night", page);
 			Assert.Contains("&nbsp;Holidays&nbsp;", page);
 		}
 
@@ -145,6 +156,15 @@ namespace BelsaNex.Tests
 			// the example signs in EXAMPLE\alice, whose e-mail web.config gives
 			Assert.Contains("Design review", site.Page(March, "Users={uid}"));
 			Assert.Contains("Design review", site.Page(March, "Users={usermail}"));
+			// an account name is written as text
+			string named = site.Page(March + "&accountname=EXAMPLE%5CR%26D:%23FF0000", "Users={accountname}");
+			Assert.Contains("&nbsp;R&amp;D&nbsp;", named);
+			Assert.Contains("R&amp;D: No free/busy information", named);
+			// the trace tells of its own request alone
+			site.Page(March, "Users=alice");
+			string trace = site.Page(March, "Users=bob;trace");
+			Assert.Contains("Availability for bob", trace);
+			Assert.DoesNotContain("Availability for alice", trace);
 		}
 
 		[Fact]
@@ -166,6 +186,22 @@ namespace BelsaNex.Tests
 		{
 			Assert.Contains("<div id=\"Calendar_editorPart\">", site.Page("?DisplayMode=Edit", "Users=alice"));
 			Assert.Contains("Please configure the Exchange Calendar web part", site.Page(March, "Users=alice", "MailDomain="));
+		}
+	}
+
+	public class SignInWithoutDomainTests : IClassFixture<SiteWithoutDomain>
+	{
+		private readonly Site site;
+
+		public SignInWithoutDomainTests(SiteWithoutDomain site)
+		{
+			this.site = site;
+		}
+
+		[Fact]
+		public void UidPlaceholderTakesTheLoginAsItIs()
+		{
+			Assert.Contains("Design review", site.Page("?CalendarDate=2026-03-10", "Users={uid}"));
 		}
 	}
 }

@@ -13,15 +13,23 @@ using System.Xml.Linq;
 
 namespace BelsaNex.Tests
 {
-	// A copy of example/ started by example/start.sh on free ports, with the tests' own Exchange store.
+	// A copy of example/ started by example/start.sh on free ports, with the tests' own Exchange store,
+	// and an HTTPS front of the Exchange stand-in, with a self-signed certificate, on the port Https.
 	public class Site : IDisposable
 	{
 		private readonly Process host;
+		private readonly Process front;
 		private readonly string site;
 		private readonly int ews;
 		public readonly string Address;
+		public readonly int Https;
 
-		public Site()
+		public Site() : this(@"EXAMPLE\alice")
+		{
+		}
+
+		// the example, its Windows sign-in naming the login given
+		protected Site(string signedInUser)
 		{
 			string root = AppDomain.CurrentDomain.BaseDirectory;
 			while (!File.Exists(Path.Combine(root, "BelsaNex.sln"))) root = Path.GetDirectoryName(root);
@@ -30,6 +38,8 @@ namespace BelsaNex.Tests
 			foreach (string name in new[] { "Default.aspx", "Global.asax", "web.config" })
 				File.Copy(Path.Combine(root, "example", name), Path.Combine(site, name));
 			File.WriteAllText(Path.Combine(site, "store.xml"), Store);
+			string config = Path.Combine(site, "web.config");
+			File.WriteAllText(config, File.ReadAllText(config).Replace(@"value=""EXAMPLE\alice""", "value=\"" + signedInUser + "\""));
 
 			ews = FreePort();
 			int web = FreePort();
@@ -45,6 +55,13 @@ namespace BelsaNex.Tests
 			start.EnvironmentVariables["FCGI_PORT"] = FreePort().ToString();
 			start.EnvironmentVariables["TZ"] = "Etc/UTC";
 			host = Process.Start(start);
+			string tls = Path.Combine(site, "App_Data");
+			Directory.CreateDirectory(tls);
+			Process.Start("bash", "-c 'cd " + tls + " && openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=exchange.test -keyout key.pem -out cert.pem 2>/dev/null'").WaitForExit();
+			Https = FreePort();
+			File.WriteAllText(Path.Combine(tls, "nginx.conf"), "daemon off; pid nginx.pid; error_log error.log; events {} http { access_log off; client_body_temp_path body; proxy_temp_path proxy; "
+				+ "server { listen 127.0.0.1:" + Https + " ssl; ssl_certificate cert.pem; ssl_certificate_key key.pem; location / { proxy_pass http://127.0.0.1:" + ews + "; } } }");
+			front = Process.Start("nginx", "-c nginx.conf -p " + tls);
 			while (!host.StandardOutput.ReadLine().StartsWith("Open ")) { }
 			host.StandardOutput.ReadToEndAsync();
 			// the first request compiles the page
@@ -84,6 +101,7 @@ namespace BelsaNex.Tests
   <Folder name='Sales' class='IPF.Note' />
   <Folder name='Team' class='IPF.Note'>
     <Folder name='Holidays' class='IPF.Appointment'>
+      <Appointment subject='Quiz night' start='2026-03-12T18:00:00Z' end='2026-03-12T20:00:00Z' timezone='' />
       <Appointment subject='Spring party' start='2026-03-13T17:00:00Z' end='2026-03-13T19:00:00Z' timezone='(UTC+01:00) Amsterdam, Berlin, Bern, Rome, Stockholm, Vienna' />
       <Appointment subject='Call with Darwin' start='2026-03-16T08:00:00Z' end='2026-03-16T09:00:00Z' timezone='(UTC+09:30) Darwin' />
     </Folder>"
@@ -131,9 +149,18 @@ namespace BelsaNex.Tests
 
 		public void Dispose()
 		{
-			Process.Start("kill", host.Id.ToString()).WaitForExit();
+			Process.Start("kill", host.Id + " " + front.Id).WaitForExit();
 			host.WaitForExit(10000);
+			front.WaitForExit(10000);
 			Directory.Delete(site, true);
+		}
+	}
+
+	// the example whose Windows sign-in gives a login without a domain
+	public class SiteWithoutDomain : Site
+	{
+		public SiteWithoutDomain() : base("alice")
+		{
 		}
 	}
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using EWSProxies.EWS;
 
 namespace EWSProxies
@@ -11,13 +13,16 @@ namespace EWSProxies
 
 		public ServiceSession(string user, string password, string url)
 		{
-			// "DOMAIN\user" and the "/1/EWS", "/2/EWS" forms (any server certificate accepted), as GetCalItems takes them
+			// "DOMAIN\user" and the "/1/EWS", "/2/EWS" forms (any certificate of this server accepted), as GetCalItems takes them
 			string[] login = user.Split('\\');
 			binding.Credentials = login.Length > 1 ? new NetworkCredential(login[1], password, login[0]) : new NetworkCredential(user, password);
 			if (url.Contains("/1/EWS") || url.Contains("/2/EWS"))
 			{
 				url = url.Replace("/1/EWS", "/EWS").Replace("/2/EWS", "/EWS");
-				ServicePointManager.ServerCertificateValidationCallback = delegate { return true; };
+				ServicePointManager.ServerCertificateValidationCallback = delegate(object o, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
+				{
+					return errors == SslPolicyErrors.None || (o is HttpWebRequest && ((HttpWebRequest)o).RequestUri.Host == new Uri(binding.Url).Host);
+				};
 			}
 			binding.Url = url;
 			binding.RequestServerVersionValue = new RequestServerVersion { Version = "Exchange2007_SP1" };
