@@ -428,10 +428,10 @@ namespace BelsaNex
 				if((HttpContext.Current.Cache[pfacachekey] == null) || (cacheDuration==0))
 				{
 					step = "CalendarFolder Bind"; 
-					CalendarFolder ici = CalendarFolder.Bind(ExchService,fid, BasePropertySet.FirstClassProperties);
+					CalendarFolder calendarFolder = CalendarFolder.Bind(ExchService,fid, BasePropertySet.FirstClassProperties);
 
 					step = "Find Appointments"; 
-					PFappointments = ici.FindAppointments  (new Microsoft.Exchange.WebServices.Data.CalendarView(TimeSlotStart, TimeSlotEnd));
+					PFappointments = calendarFolder.FindAppointments  (new Microsoft.Exchange.WebServices.Data.CalendarView(TimeSlotStart, TimeSlotEnd));
 					
 					if (cacheDuration>0)
 					{
@@ -650,13 +650,13 @@ namespace BelsaNex
 
             // hack: check WebpartManager isInWebpartPage
 
-            Boolean isInWPDesignMode = false;
+            Boolean isInWebPartPage = false;
             WebPartManager wpm;
             try
             {
                 wpm = WebPartManager.GetCurrentWebPartManager(this.Page);
 
-                isInWPDesignMode = !(wpm==null);
+                isInWebPartPage = !(wpm==null);
             }
             catch (Exception e)
             {
@@ -666,7 +666,7 @@ namespace BelsaNex
             if (InstallDate == DateTime.MinValue)
             {
                 this.InstallDate = DateTime.Now;
-                if (isInWPDesignMode) SetPersonalizationDirty();
+                if (isInWebPartPage) SetPersonalizationDirty();
             }
 
             // determine product key presence
@@ -750,19 +750,19 @@ namespace BelsaNex
             dmp += "<hr>";
 
             string iuser = _Users;
-            DateTime sblmdate = DateTime.Now;
+            DateTime calendarDate = DateTime.Now;
 
-            bool sbdatequery = false;
+            bool filterIsDate = false;
             publicFolders = _PublicFolders;
             if (publicFolders == "{filter}") publicFolders = this.myField;
             else
                 if (!String.IsNullOrEmpty(myField))
                 {
                     // evaluate field value
-                    if (DateTime.TryParse(myField, out sblmdate))
+                    if (DateTime.TryParse(myField, out calendarDate))
                     {
                         dmp += "<br>FilterDate=" + myField;
-                        sbdatequery = true;
+                        filterIsDate = true;
                     }
                     else iuser = myField;
                 }
@@ -770,24 +770,24 @@ namespace BelsaNex
             if (iuser.Contains("{uid}"))
             {
                 // get page user and extract login ID
-                string uid12 = System.Web.HttpContext.Current.User.Identity.Name.ToString();
-                if (uid12.Contains("\\")) uid12 = uid12.Split('\\')[1];
-                dmp += "<br>Current User=" + uid12;
-                iuser = iuser.Replace("{uid}", uid12);
+                string loginName = System.Web.HttpContext.Current.User.Identity.Name.ToString();
+                if (loginName.Contains("\\")) loginName = loginName.Split('\\')[1];
+                dmp += "<br>Current User=" + loginName;
+                iuser = iuser.Replace("{uid}", loginName);
             }
             if (iuser.Contains("{usermail}"))
             {
                 // get AD mail id of current user
-                string s2 = Microsoft.SharePoint.SPContext.Current.Web.CurrentUser.Email;
-                dmp += "<br>Usermail1=" + s2;
-                int x = s2.IndexOf("@");
+                string usermail = Microsoft.SharePoint.SPContext.Current.Web.CurrentUser.Email;
+                dmp += "<br>Usermail1=" + usermail;
+                int x = usermail.IndexOf("@");
                 if (x > 0)
                 {
-                    s2 = s2.Substring(0, x);
+                    usermail = usermail.Substring(0, x);
                 }
-                dmp += "<br>Usermail2=" + s2;
+                dmp += "<br>Usermail2=" + usermail;
 
-                iuser = iuser.Replace("{usermail}", s2);
+                iuser = iuser.Replace("{usermail}", usermail);
             }
 
             if (iuser.Contains("{accountname}"))
@@ -856,7 +856,7 @@ namespace BelsaNex
                     // sharepoint webpart bug: does only mask password properties to be displayed after first save
                     InnerPassword = _Password;
                     this._Password = "***";
-                    if (isInWPDesignMode) SetPersonalizationDirty();
+                    if (isInWebPartPage) SetPersonalizationDirty();
                 }
                 dmp += "<br>Pass=" + (string.IsNullOrEmpty(_InnerPassword) ? "" : "***");
                 try
@@ -871,14 +871,14 @@ namespace BelsaNex
 
                     // Is cdate found? We expect only date portion, no time component
                     // change the SPCalendar SelectedDate to the passed value.
-                    if (!String.IsNullOrEmpty(cdate) || sbdatequery)
+                    if (!String.IsNullOrEmpty(cdate) || filterIsDate)
 	                {
-		                if (!sbdatequery) sblmdate = DateTime.Parse(cdate);
+		                if (!filterIsDate) calendarDate = DateTime.Parse(cdate);
                         dmp += "<br>Parsed CalendarDate="
-                           + sblmdate.Day+"/"+sblmdate.Month+"/"+sblmdate.Year+"<br>";
-                        d = sblmdate.Day;
-                        m = sblmdate.Month;
-                        y = sblmdate.Year;
+                           + calendarDate.Day+"/"+calendarDate.Month+"/"+calendarDate.Year+"<br>";
+                        d = calendarDate.Day;
+                        m = calendarDate.Month;
+                        y = calendarDate.Year;
                     }
                     DateTime TimeSlotStart = new DateTime(y, m, 1);
 
@@ -1017,60 +1017,60 @@ namespace BelsaNex
                                             spi.EndDate = spi.StartDate.AddMinutes(45);
                                         };
 
-                                        string subj12 = "";
-                                        string csj12 = "";
-                                        string loc12 = "";
+                                        string title = "";
+                                        string subject = "";
+                                        string location = "";
                                         if (calItem.CalendarEventDetails != null)
                                         {
 
                                             msg += String.Format(" ({0})", calItem.CalendarEventDetails.Subject);
-                                            subj12 = calItem.CalendarEventDetails.Subject;
-                                            csj12 = subj12;
+                                            title = calItem.CalendarEventDetails.Subject;
+                                            subject = title;
                                             if (calItem.CalendarEventDetails.IsRecurring)
-                                                subj12 = "[[recurring]]" + subj12;
-                                            if (string.IsNullOrEmpty(subj12)) subj12 = "(private)";
-                                            loc12 = calItem.CalendarEventDetails.Location;
+                                                title = "[[recurring]]" + title;
+                                            if (string.IsNullOrEmpty(title)) title = "(private)";
+                                            location = calItem.CalendarEventDetails.Location;
 
-                                            msg += loc12;
+                                            msg += location;
                                         }
                                         else
                                         {
                                             msg += " (Detail not available)";
-                                            subj12 = "(private)";
+                                            title = "(private)";
                                         }
 
                                         string colr = "";
                                         if (userColors[u] != "") colr = ";background-color:" + userColors[u];
-                                        if (!String.IsNullOrEmpty(loc12) && !_SuppressLocation)
-                                            subj12 = subj12 + "[br](" + loc12 + ")";
+                                        if (!String.IsNullOrEmpty(location) && !_SuppressLocation)
+                                            title = title + "[br](" + location + ")";
 
                                         if (showBusyInfo)
                                         {
                                             if (calItem.BusyType == EWSProxies.EWS.LegacyFreeBusyType.OOF)
                                             {
-                                                subj12 = "[ooff]" + colr + "[tdex]" + subj12 + "[/btyp]";
+                                                title = "[ooff]" + colr + "[tdex]" + title + "[/btyp]";
                                             }
                                             if (calItem.BusyType == EWSProxies.EWS.LegacyFreeBusyType.Busy)
                                             {
-                                                subj12 = "[busy]"+ colr + "[tdex]" + subj12 + "[/btyp]";
+                                                title = "[busy]"+ colr + "[tdex]" + title + "[/btyp]";
                                             }
                                             if (calItem.BusyType == EWSProxies.EWS.LegacyFreeBusyType.Tentative)
                                             {
-                                                subj12 = "[tent]" + colr + "[tdex]" + subj12 + "[/btyp]";
+                                                title = "[tent]" + colr + "[tdex]" + title + "[/btyp]";
                                             }
                                             if (calItem.BusyType == EWSProxies.EWS.LegacyFreeBusyType.Free
                                             && !spi.IsAllDayEvent)
                                             {
-                                                subj12 = "[free]" + colr + "[tdex]" + subj12 + "[/btyp]";
+                                                title = "[free]" + colr + "[tdex]" + title + "[/btyp]";
                                             }
 
                                         }
                                         else
                                         {
-                                            subj12 = "[bdiv]"+colr+"[bdex]" + subj12 + "[/bdiv]";
+                                            title = "[bdiv]"+colr+"[bdex]" + title + "[/bdiv]";
                                         }
 
-                                        spi.Title = subj12;
+                                        spi.Title = title;
                                         spi.CalendarType = Convert.ToInt32(SPCalendarType.Gregorian);
                                         spi.DisplayFormUrl = "[AEDUMMY]";
 
@@ -1081,8 +1081,8 @@ namespace BelsaNex
 										SPCalendarItem expitem = new SPCalendarItem();
 										expitem.StartDate = spi.StartDate;
 										expitem.EndDate = spi.EndDate;
-                                        expitem.Title=csj12;
-                                        expitem.Location = loc12;
+                                        expitem.Title=subject;
+                                        expitem.Location = location;
 										calExportItems.Add(expitem);
 
                                     }
@@ -1154,7 +1154,7 @@ namespace BelsaNex
                         }
                     }
 
-                    if (sbdatequery)
+                    if (filterIsDate)
                     {
                         cv.ViewType = "day";
                         cv.SelectedDate=m+"/"+d+"/"+y;
