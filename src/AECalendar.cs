@@ -436,7 +436,7 @@ namespace BelsaNex
 					if (cacheDuration>0)
 					{
 						dmp+="<br>adding PF appointments to cache: "+ pfacachekey+";count="+PFappointments.Items.Count;
-						HttpContext.Current.Cache.Insert(pfacachekey, PFappointments, null, DateTime.Now.AddMinutes ((double)cacheDuration), TimeSpan.Zero);
+						HttpContext.Current.Cache.Insert(pfacachekey, PFappointments, null, DateTime.Now.AddMinutes (cacheDuration), TimeSpan.Zero);
 					}
 				}
 				else
@@ -609,8 +609,8 @@ namespace BelsaNex
                     calItem.Location = a.Location;
 
                     // get title, location
-                    stitle = stitle + ((string)a.Subject ?? "");
-                    string sLoc = ((string)a.Location ?? "");
+                    stitle = stitle + (a.Subject ?? "");
+                    string sLoc = (a.Location ?? "");
                     
                     dmp += "<br>" + stitle;
                     dmp += ";Location=" + sLoc;
@@ -651,12 +651,9 @@ namespace BelsaNex
             // hack: check WebpartManager isInWebpartPage
 
             Boolean isInWebPartPage = false;
-            WebPartManager wpm;
             try
             {
-                wpm = WebPartManager.GetCurrentWebPartManager(this.Page);
-
-                isInWebPartPage = !(wpm==null);
+                isInWebPartPage = WebPartManager.GetCurrentWebPartManager(this.Page) != null;
             }
             catch (Exception e)
             {
@@ -770,7 +767,7 @@ namespace BelsaNex
             if (iuser.Contains("{uid}"))
             {
                 // get page user and extract login ID
-                string loginName = System.Web.HttpContext.Current.User.Identity.Name.ToString();
+                string loginName = System.Web.HttpContext.Current.User.Identity.Name;
                 if (loginName.Contains("\\")) loginName = loginName.Split('\\')[1];
                 dmp += "<br>Current User=" + loginName;
                 iuser = iuser.Replace("{uid}", loginName);
@@ -1327,13 +1324,9 @@ namespace BelsaNex
                             content = content.Replace("[/btyp]", "</td></tr></table>");
 				}
 
-                string d1 = "[bdiv]";
-                string d2 = "[bdex]";
-                string d3 = "[/bdiv]";
-
-                content = content.Replace(d1, "<div style='padding:1px;font-weight:normal;border:1px solid gray");
-                content = content.Replace(d2, "'>");
-                content = content.Replace(d3, "</div>");
+                content = content.Replace("[bdiv]", "<div style='padding:1px;font-weight:normal;border:1px solid gray");
+                content = content.Replace("[bdex]", "'>");
+                content = content.Replace("[/bdiv]", "</div>");
 
                 content = content.Replace("href=\"[AEDUMMY]?ID=\"", "");
                 content = content.Replace("[[recurring]]", "<img src='"+this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "BelsaNex.Icons.recurring.gif")+"'>");
